@@ -185,11 +185,11 @@ namespace IrrlichtTerrainGenerator
         TextSceneNode _text;
         const int _terrainsize = 256;
 
-        Material _mat2 = new Material();
+        Material _debugMat = new Material();
         MeshBuffer[] _mbs = new MeshBuffer[8];
         int[] _steps;
         uint _start = 0;
-        int _starstep = 2;
+        int _startstep = 2;
         uint _end = _terrainsize;
         /// <summary>
         /// collision height values (x * end + y)
@@ -205,7 +205,7 @@ namespace IrrlichtTerrainGenerator
             : base(parent, mgr, id)
         {
             _scene = mgr;
-            _mat2.Lighting = false;
+            _debugMat.Lighting = false;
             _driver = mgr.VideoDriver;
             _text = _scene.AddTextSceneNode(gui.BuiltInFont, "", Color.Red, null);
             _text.Visible = false;
@@ -213,7 +213,7 @@ namespace IrrlichtTerrainGenerator
 
         public void LoadHeightMap(Color[,] heightmap)
         {
-            int step = _starstep - 1;
+            int step = _startstep - 1;
             _steps = new int[_mbs.Length];
             bool reached;
             for (int i = 0; i < _mbs.Length; i++)
@@ -233,7 +233,7 @@ namespace IrrlichtTerrainGenerator
         {
             if (heightmap.GetLength(0) != _terrainsize || heightmap.GetLength(1) != _terrainsize)
                 throw new Exception("Invalid heightmap size !");
-            int step = _starstep - 1;
+            int step = _startstep - 1;
             _steps = new int[_mbs.Length];
             bool reached;
             for (int i = 0; i < _mbs.Length; i++)
@@ -252,24 +252,24 @@ namespace IrrlichtTerrainGenerator
 
         public void GenerateCollisions(Color[,] heightmap)
         {
-            int stepc = (int)Math.Ceiling((double)_end / (double)_starstep);
+            int stepc = (int)Math.Ceiling((double)_end / (double)_startstep);
             _collisions = new float[stepc * stepc];
             for (int x = 0; x < stepc; x++)
                 for (int z = 0; z < stepc; z++)
                 {
-                    float v = heightmap[x * _starstep, z * _starstep].R;
+                    float v = heightmap[x * _startstep, z * _startstep].R;
                     _collisions[x * stepc + z] = v;
                 }
         }
 
         public void GenerateCollisions(float[,] heightmap)
         {
-            int stepc = (int)Math.Ceiling((double)_end / (double)_starstep);
+            int stepc = (int)Math.Ceiling((double)_end / (double)_startstep);
             _collisions = new float[stepc * stepc];
             for (int x = 0; x < stepc; x++)
                 for (int z = 0; z < stepc; z++)
                 {
-                    float v = heightmap[x * _starstep, z * _starstep];
+                    float v = heightmap[x * _startstep, z * _startstep];
                     _collisions[x * stepc + z] = v;
                 }
         }
@@ -316,8 +316,8 @@ namespace IrrlichtTerrainGenerator
             if (unscaled.IsPointInside(pos))
                 return 0;
 
-            double _dist = pos.DistanceFromSQ(TerrainCenter);
-            if (_dist > NewMath.Sqr(farvalue))
+            double dist = pos.DistanceFromSQ(TerrainCenter);
+            if (dist > NewMath.Sqr(farvalue))
                 return -1;
             if (!Program.RealRender)
                 return _mbs.Length - 1;
@@ -326,11 +326,11 @@ namespace IrrlichtTerrainGenerator
             for (int i = 0; i < result.Length; i++)
             {
                 var pt = result[i];
-                _dist = Math.Min(pos.DistanceFromSQ(pt), _dist);
+                dist = Math.Min(pos.DistanceFromSQ(pt), dist);
             }
             for (int i = 0; i < length; i++)
             {
-                if (_dist < NewMath.Sqr(farvalue / (length - i)))
+                if (dist < NewMath.Sqr(farvalue / (length - i)))
                     return i;
             }
             return length - 1;
@@ -353,12 +353,12 @@ namespace IrrlichtTerrainGenerator
 
         public float GetHeight(float x, float z)
         {
-            x /= _starstep;
-            z /= _starstep;
+            x /= _startstep;
+            z /= _startstep;
             float height = float.MinValue;
             int X0 = NewMath.Floor(x);
             int Z0 = NewMath.Floor(z);
-            int stepc = (int)Math.Ceiling((double)_end / (double)_starstep);
+            int stepc = (int)Math.Ceiling((double)_end / (double)_startstep);
             if (X0 < 0 || Z0 < 0 || X0 >= stepc - 1 || Z0 >= stepc - 1) return height;
             float h1 = _collisions[X0 * stepc + Z0];
             float h2 = _collisions[(X0 + 1) * stepc + Z0];
@@ -370,15 +370,15 @@ namespace IrrlichtTerrainGenerator
             float percOZ = 1 - percZ;
             if (percX + percZ < 1)
             {
-                float zdiff = h2 - h1;
-                float xdiff = h3 - h1;
-                height = h1 + NewMath.Lerp(0, zdiff, percX) + NewMath.Lerp(0, xdiff, percZ);
+                float xdiff = h2 - h1;
+                float zdiff = h3 - h1;
+                height = h1 + NewMath.Lerp(0, xdiff, percX) + NewMath.Lerp(0, zdiff, percZ);
             }
             else
             {
-                float zdiff = h3 - h4;
-                float xdiff = h2 - h4;
-                height = h4 + NewMath.Lerp(0, zdiff, percOX) + NewMath.Lerp(0, xdiff, percOZ);
+                float xdiff = h3 - h4;
+                float zdiff = h2 - h4;
+                height = h4 + NewMath.Lerp(0, xdiff, percOX) + NewMath.Lerp(0, zdiff, percOZ);
             }
             return height;
         }
@@ -442,7 +442,7 @@ namespace IrrlichtTerrainGenerator
             if (DebugDataVisible != DebugSceneType.DebugNothing)
             {
                 _driver.SetTransform(TransformationState.World, Matrix4.Identity);
-                _driver.SetMaterial(_mat2);
+                _driver.SetMaterial(_debugMat);
                 _driver.Draw3DBox(TransformedBoundingBox, Color.White);
                 Line3D line = new Line3D();
                 line.Start = TerrainCenter;
