@@ -38,8 +38,7 @@ namespace IrrlichtTerrainGenerator
             _scene.ActiveCamera.FarValue = 200000;
             _device.OnEvent += new OnEventDelegate(_device_OnEvent);
 
-            int mattype = 0;
-            mattype = _driver.GPUProgrammingServices.AddHighLevelShaderMaterialFromFiles("terrain.hlsl", "vertexMain", VertexShaderType.VertexShader_2_0,
+            int mattype = _driver.GPUProgrammingServices.AddHighLevelShaderMaterialFromFiles("terrain.hlsl", "vertexMain", VertexShaderType.VertexShader_2_0,
                 "terrain.hlsl", "pixelMain", PixelShaderType.PixelShader_2_0, OnShaderSet, MaterialType.Solid, 0);
 
             float[,][,] heightmaps = GenerateHeightmaps();
@@ -56,8 +55,7 @@ namespace IrrlichtTerrainGenerator
                     terrain.SetMaterialFlag(MaterialFlag.Lighting, false);
                     terrain.SetMaterialFlag(MaterialFlag.FogEnable, false);
                     terrain.SetMaterialType(mattype);
-                    float spacing = _terrainspacing;
-                    terrain.Scale = new Vector3D(spacing, TerrainHeight / 255, spacing);
+                    terrain.Scale = new Vector3D(_terrainspacing, TerrainHeight / 255, _terrainspacing);
                     terrain.Position = new Vector3D(i * (_terrainsize * _terrainspacing), 0, i2 * (_terrainsize * _terrainspacing));
                     terrains.Add(terrain);
                 }
@@ -166,8 +164,7 @@ namespace IrrlichtTerrainGenerator
                         {
                             int xp = (x1 + widthInMeters / 2) / _terrainspacing;
                             int zp = (z + lengthInMeters / 2) / _terrainspacing;
-                            float v = 0;
-                            v = PerlinSimplexNoise.noise((x1 + x * size * _terrainspacing) * 0.000080f, (z + y * size * _terrainspacing) * 0.000080f) * 255f + 255;
+                            float v = PerlinSimplexNoise.noise((x1 + x * size * _terrainspacing) * 0.000080f, (z + y * size * _terrainspacing) * 0.000080f) * 255f + 255;
                             v += PerlinSimplexNoise.noise((x1 + x * size * _terrainspacing) * 0.000080f * 10, (z + y * size * _terrainspacing) * 0.000080f * 10) * 255f / 40f + 255f / 4;
                             heightmaps[x, y][xp, zp] = v / 2;
                         }
@@ -312,8 +309,7 @@ namespace IrrlichtTerrainGenerator
         public int GetIndexForCameraPosition(Vector3D pos, float farvalue)
         {
             int length = _mbs.Length;
-            Box3D unscaled = TransformedBoundingBox;
-            if (unscaled.IsPointInside(pos))
+            if (TransformedBoundingBox.IsPointInside(pos))
                 return 0;
 
             double dist = pos.DistanceFromSQ(TerrainCenter);
@@ -484,7 +480,7 @@ namespace IrrlichtTerrainGenerator
                     _bbox.AddInternalPoint(currentVertex.Position);
 
                     // add texture coordinates
-                    currentVertex.TCoords = new Vector2D((float)(x) / ((float)_terrainsize / step), (float)(z) / ((float)_terrainsize / step));
+                    currentVertex.TCoords = new Vector2D(x / ((float)_terrainsize / step), z / ((float)_terrainsize / step));
 
                     mb.SetVertex(x * cSize + z, currentVertex);
                 }
@@ -564,7 +560,7 @@ namespace IrrlichtTerrainGenerator
                     reached = true;
                 for (uint z = _start; z < cSize; ++z)
                 {
-                    float height = (float)heightmap[x * step, z * step];
+                    float height = heightmap[x * step, z * step];
                     // create the vertex
                     Vertex3D currentVertex = new Vertex3D();
                     currentVertex.Position = new Vector3D(x * step, height, z * step);
@@ -580,7 +576,7 @@ namespace IrrlichtTerrainGenerator
                     _bbox.AddInternalPoint(currentVertex.Position);
 
                     // add texture coordinates
-                    currentVertex.TCoords = new Vector2D((float)(x) / ((float)_terrainsize / step), (float)(z) / ((float)_terrainsize / step));
+                    currentVertex.TCoords = new Vector2D(x / ((float)_terrainsize / step), z / ((float)_terrainsize / step));
 
                     mb.SetVertex(x * cSize + z, currentVertex);
                 }
